@@ -8,12 +8,7 @@ public struct Vector3
 {
     public float x, y, z;
 
-    public Vector3(float x, float y, float z)
-    {
-        this.x = x;
-        this.y = y;
-        this.z = z;
-    }
+    public Vector3(float x, float y, float z) => (this.x, this.y, this.z) = (x, y, z);
 
     public static Vector3 zero => default;
     public static Vector3 up => new Vector3(0f, 1f, 0f);
@@ -43,15 +38,9 @@ public struct Quaternion
 
 public struct Color
 {
-    public float r, g, b, a;
+    public float r, g, b;
 
-    public Color(float r, float g, float b)
-    {
-        this.r = r;
-        this.g = g;
-        this.b = b;
-        a = 1f;
-    }
+    public Color(float r, float g, float b) => (this.r, this.g, this.b) = (r, g, b);
 }
 
 public static class Mathf

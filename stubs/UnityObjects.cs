@@ -199,7 +199,6 @@ public class Component : Object
 
 public class Behaviour : Component
 {
-    public bool enabled = true;
 }
 
 public class MonoBehaviour : Behaviour
