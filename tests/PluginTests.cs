@@ -193,7 +193,8 @@ public class PluginTests : HostTest
         PhotonNetwork.CreateRoom("Room1");
         PhotonNetwork.CurrentRoom.MasterClientId = master;
         var guest = PhotonNetwork.CurrentRoom.Players[2] = new Player(2);
-        guest.CustomProperties[Ready] = guestReady!;
+        if (guestReady != null)
+            guest.CustomProperties[Ready] = guestReady;
         Host.Load();
         return guest;
     }
