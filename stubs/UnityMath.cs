@@ -104,8 +104,9 @@ public static class Physics
                     exit = start < low || start > high ? float.NegativeInfinity : exit;
                     continue;
                 }
-                enter = Math.Max(enter, Math.Min((low - start) / step, (high - start) / step));
-                exit = Math.Min(exit, Math.Max((low - start) / step, (high - start) / step));
+                var (toLow, toHigh) = ((low - start) / step, (high - start) / step);
+                enter = Math.Max(enter, Math.Min(toLow, toHigh));
+                exit = Math.Min(exit, Math.Max(toLow, toHigh));
             }
             if (enter >= 0f && enter <= exit && enter <= nearest)
             {
