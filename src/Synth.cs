@@ -117,15 +117,15 @@ internal static class Synth
                (0.5f + 0.5f * Mathf.Cos((t % 0.13f) * 20f));
     });
 
-    /// <summary>Deep, wet fart: a wobbling low square wave with noise.</summary>
+    /// <summary>Deep, wet fart: a wobbling low sawtooth wave with noise.</summary>
     public static AudioClip Fart() => Make("poop_fart", 0.8f, t =>
     {
         float freq = 78f + 28f * Mathf.Sin(t * 31f) - 22f * t;
         // Ramps from -1 to 1 once per cycle of freq.
-        float square = ((t * freq % 1f) * 2f - 1f);
+        float saw = (t * freq % 1f) * 2f - 1f;
         // Amplitude swings between 0.1 and 1 at 37 Hz.
         float pulse = 0.55f + 0.45f * Sin(37f, t);
-        return (square * 0.6f + Noise() * 0.18f) * pulse * Env(t, 0.03f, 2.2f);
+        return (saw * 0.6f + Noise() * 0.18f) * pulse * Env(t, 0.03f, 2.2f);
     });
 
     /// <summary>Short filtered-noise buzz followed by three rising bell tones.</summary>
