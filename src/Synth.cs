@@ -142,7 +142,7 @@ internal static class Synth
                          1.2f;
             float[] tones = { 784f, 988f, 1319f };
             float bell = 0f;
-            for (int i = 0; i < 3; i++)
+            for (int i = 0; i < tones.Length; i++)
             {
                 // The bells start at 0.26, 0.36 and 0.46 s, after the buzz has ended. They
                 // overlap, so they can sum to 0.9.
